@@ -91,7 +91,10 @@ namespace SharkFirmware
         {
             if (cmd == SGlobalVariable.CI_GetMacDesc)
             {
-                SGlobalVariable.FW_Inf = (SGlobalVariable.tFW_Information)WpfMiscFunction.WpfMiscFunction1.BytesToStruts(databuf, SGlobalVariable.FW_Inf.GetType());
+                object tobj = WpfMiscFunction.WpfMiscFunction1.BytesToStruts(databuf, SGlobalVariable.FW_Inf.GetType());
+                if (tobj == null)
+                    return;
+                SGlobalVariable.FW_Inf = (SGlobalVariable.tFW_Information)tobj;
                 string tstr = Encoding.Default.GetString(SGlobalVariable.FW_Inf.DesStr, 0, SGlobalVariable.FW_Inf.DesStr.Length);
                 int nulIndex = tstr.IndexOf('\0');
                 if (nulIndex >= 0)
