@@ -28,8 +28,8 @@ namespace WpfMiscFunction {
         public static object BytesToStruts(byte[] bytes, int startindex, Type type) {
             //得到结构体的大小
             int size = Marshal.SizeOf(type);
-            //byte数组长度小于结构体的大小
-            if (size > bytes.Length) {
+            //byte数组从startindex起的长度小于结构体的大小
+            if (size > bytes.Length - startindex) {
                 //返回空
                 return null;
             }
@@ -60,7 +60,7 @@ namespace WpfMiscFunction {
             //分配结构体大小的内存空间
             IntPtr structPtr = Marshal.AllocHGlobal(size);
             //将结构体拷到分配好的内存空间
-            Marshal.StructureToPtr(obj, structPtr, true);
+            Marshal.StructureToPtr(obj, structPtr, false);
             //从内存空间拷到byte数组
             Marshal.Copy(structPtr, bytes, 0, size);
             //释放内存空间
