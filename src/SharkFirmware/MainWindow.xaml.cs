@@ -31,13 +31,13 @@ namespace SharkFirmware
             Loaded += Window_Loaded;
 
             SGlobalVariable.mUsbCommunication.Open();
-            (SGlobalVariable.mUsbCommunication as HidUsbCommunication).ReceiveEvent += new HidUsbCommunication.Evnet_ReceiveEvent(Evnet_IsReceiveEvent);
+            SGlobalVariable.mUsbCommunication.ReceiveEvent += new HidUsbCommunication.Evnet_ReceiveEvent(Evnet_IsReceiveEvent);
             SGlobalVariable.mUsartComm.ReceiveEvent += Evnet_UartPackReceiveEvent;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            (SGlobalVariable.mUsbCommunication as HidUsbCommunication).Init(this);
+            SGlobalVariable.mUsbCommunication.Init(this);
 
             Timer_sec = new System.Windows.Threading.DispatcherTimer();
             Timer_sec.Interval = new TimeSpan(0, 0, 0, 0, 1000);
@@ -50,24 +50,24 @@ namespace SharkFirmware
                 System.IO.FileSystemInfo[] fileLIst = DInfo.GetFileSystemInfos();
                 foreach (System.IO.FileSystemInfo file in fileLIst)
                 {
-                    if (file is System.IO.FileInfo)
+                    if (file is System.IO.FileInfo fileInfo)
                     {
-                        System.Console.WriteLine(((System.IO.FileInfo)file).DirectoryName + "\\" + ((System.IO.FileInfo)file).Name);
-                        if (((System.IO.FileInfo)file).Name.IndexOf("FW_") > -1)
+                        System.Console.WriteLine(fileInfo.DirectoryName + "\\" + fileInfo.Name);
+                        if (fileInfo.Name.IndexOf("FW_") > -1)
                         {
-                            switch (((System.IO.FileInfo)file).Name.Substring(((System.IO.FileInfo)file).Name.Length - 5, 1))
+                            switch (fileInfo.Name.Substring(fileInfo.Name.Length - 5, 1))
                             {
                                 case "0":
                                     radioButton3.IsChecked = true;
-                                    B_MC_Update_SFile_tilt2.Content = ((System.IO.FileInfo)file).DirectoryName + "\\" + ((System.IO.FileInfo)file).Name;
+                                    B_MC_Update_SFile_tilt2.Content = fileInfo.DirectoryName + "\\" + fileInfo.Name;
                                     break;
                                 case "1":
                                     radioButton2.IsChecked = true;
-                                    B_MC_Update_SFile_tilt1.Content = ((System.IO.FileInfo)file).DirectoryName + "\\" + ((System.IO.FileInfo)file).Name;
+                                    B_MC_Update_SFile_tilt1.Content = fileInfo.DirectoryName + "\\" + fileInfo.Name;
                                     break;
                                 case "2":
                                     radioButton1.IsChecked = true;
-                                    B_MC_Update_SFile.Content = ((System.IO.FileInfo)file).DirectoryName + "\\" + ((System.IO.FileInfo)file).Name;
+                                    B_MC_Update_SFile.Content = fileInfo.DirectoryName + "\\" + fileInfo.Name;
                                     break;
                             }
                             break;
