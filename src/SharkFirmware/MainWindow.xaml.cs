@@ -22,7 +22,7 @@ namespace SharkFirmware
     /// </summary>
     public partial class MainWindow : Window
     {
-        private string BinFilePatch;
+        private string BinFilePath;
         private System.Windows.Threading.DispatcherTimer Timer_sec = null;
 
         public MainWindow()
@@ -196,13 +196,13 @@ namespace SharkFirmware
         {
             if (!SGlobalVariable.mUsbCommunication.IsLinkFail)
             {
-                SGlobalVariable.mFirmware.BinFilePatch = this.BinFilePatch;
+                SGlobalVariable.mFirmware.BinFilePath = this.BinFilePath;
                 SGlobalVariable.mFirmware.ReportProgress = CallBack_ProgressChanged;
                 SGlobalVariable.mFirmware.UpgradeByHid();
             }
             else
             {
-                SGlobalVariable.mFirmware.BinFilePatch = this.BinFilePatch;
+                SGlobalVariable.mFirmware.BinFilePath = this.BinFilePath;
                 SGlobalVariable.mFirmware.ReportProgress = CallBack_ProgressChanged;
                 SGlobalVariable.mFirmware.UpgradeByUart();
             }
@@ -223,22 +223,22 @@ namespace SharkFirmware
             {
                 SGlobalVariable.mFirmware.FwUpdateUserInf = 2;
                 SGlobalVariable.mFirmware.SendBuffLimitInUsb = 512;
-                BinFilePatch = B_MC_Update_SFile.Content.ToString();
+                BinFilePath = B_MC_Update_SFile.Content.ToString();
             }
             if (radioButton2.IsChecked == true)
             {
                 SGlobalVariable.mFirmware.FwUpdateUserInf = 1;
                 SGlobalVariable.mFirmware.SendBuffLimitInUsb = 128;
-                BinFilePatch = B_MC_Update_SFile_tilt1.Content.ToString();
+                BinFilePath = B_MC_Update_SFile_tilt1.Content.ToString();
             }
             if (radioButton3.IsChecked == true)
             {
                 SGlobalVariable.mFirmware.FwUpdateUserInf = 0;
                 SGlobalVariable.mFirmware.SendBuffLimitInUsb = 128;
-                BinFilePatch = B_MC_Update_SFile_tilt2.Content.ToString();
+                BinFilePath = B_MC_Update_SFile_tilt2.Content.ToString();
             }
 
-            if (!File.Exists(BinFilePatch))
+            if (!File.Exists(BinFilePath))
             {
                 MessageBox.Show("File not exist");
             }

@@ -73,7 +73,7 @@ namespace SharkFirmware.Tests
             int last = -1;
             SGlobalVariable.mFirmware.FwUpdateUserInf = target;
             SGlobalVariable.mFirmware.SendBuffLimitInUsb = 128;
-            SGlobalVariable.mFirmware.BinFilePatch = file;
+            SGlobalVariable.mFirmware.BinFilePath = file;
             SGlobalVariable.mFirmware.ReportProgress = Progress => { last = Progress; report(Progress); };
             SGlobalVariable.mFirmware.UpgradeByUart();
             Assert.False(SGlobalVariable.mFirmware.IsUpdating);

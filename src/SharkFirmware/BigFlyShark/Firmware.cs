@@ -12,7 +12,7 @@ namespace BigFlyShark
         private const int AnswerTimeout = 2000;
         public byte FwUpdateUserInf;
         public int SendBuffLimitInUsb;
-        public string BinFilePatch;
+        public string BinFilePath;
         public CallBack_ProgressChanged ReportProgress;
         public bool StopUpgrade;
         public bool IsUpdating;
@@ -43,7 +43,7 @@ namespace BigFlyShark
             StopUpgrade = false;
             try
             {
-                byte[] file = File.ReadAllBytes(BinFilePatch);
+                byte[] file = File.ReadAllBytes(BinFilePath);
                 byte[] tdata = new byte[5];
                 tdata[0] = FwUpdateUserInf;
                 BitConverter.GetBytes(file.Length).CopyTo(tdata, 1);
