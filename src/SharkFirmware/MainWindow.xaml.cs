@@ -31,8 +31,8 @@ namespace SharkFirmware
             Loaded += Window_Loaded;
 
             SGlobalVariable.mUsbCommunication.Open();
-            SGlobalVariable.mUsbCommunication.ReceiveEvent += new HidUsbCommunication.Evnet_ReceiveEvent(Evnet_IsReceiveEvent);
-            SGlobalVariable.mUsartComm.ReceiveEvent += Evnet_UartPackReceiveEvent;
+            SGlobalVariable.mUsbCommunication.ReceiveEvent += new HidUsbCommunication.Event_ReceiveEvent(Event_IsReceiveEvent);
+            SGlobalVariable.mUsartComm.ReceiveEvent += Event_UartPackReceiveEvent;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -47,8 +47,8 @@ namespace SharkFirmware
             System.IO.DirectoryInfo DInfo = new System.IO.DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory + "\\firmware");
             if (DInfo.Exists)
             {
-                System.IO.FileSystemInfo[] fileLIst = DInfo.GetFileSystemInfos();
-                foreach (System.IO.FileSystemInfo file in fileLIst)
+                System.IO.FileSystemInfo[] fileList = DInfo.GetFileSystemInfos();
+                foreach (System.IO.FileSystemInfo file in fileList)
                 {
                     if (file is System.IO.FileInfo fileInfo)
                     {
@@ -107,18 +107,18 @@ namespace SharkFirmware
                     tstr;
             }
         }
-        private void Evnet_UartPackReceiveEvent(byte[] rbuf, int dlen)
+        private void Event_UartPackReceiveEvent(byte[] rbuf, int dlen)
         {
             if (dlen < 3) return;
             byte[] tbuf = new byte[rbuf[1] - 2];
             Array.Copy(rbuf, 2, tbuf, 0, tbuf.Length);
             Comm_IsReceiveEvent(false, rbuf[0], tbuf, rbuf[1] - 2);
         }
-        public void Evnet_IsReceiveEvent(byte cmd, byte[] databuf, int datalen)
+        public void Event_IsReceiveEvent(byte cmd, byte[] databuf, int datalen)
         {
             if (this.Dispatcher.Thread != Thread.CurrentThread)
             {
-                this.Dispatcher.Invoke(new HidUsbCommunication.Evnet_ReceiveEvent(Evnet_IsReceiveEvent), cmd, databuf, datalen);
+                this.Dispatcher.Invoke(new HidUsbCommunication.Event_ReceiveEvent(Event_IsReceiveEvent), cmd, databuf, datalen);
             }
             else
             {

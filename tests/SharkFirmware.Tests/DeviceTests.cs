@@ -46,7 +46,7 @@ namespace SharkFirmware.Tests
         {
             byte[] tbuf = null;
             ManualResetEventSlim got = new ManualResetEventSlim();
-            UsartComm.Evnet_ReceiveEvent handler = (rbuf, dlen) =>
+            UsartComm.Event_ReceiveEvent handler = (rbuf, dlen) =>
             {
                 if (rbuf[0] != SGlobalVariable.CI_GetMacDesc || dlen < 3)
                     return;

@@ -23,8 +23,8 @@ namespace BigFlyShark
 
         public Firmware()
         {
-            SGlobalVariable.mUsbCommunication.ReceiveEvent += Evnet_IsReceiveEvent;
-            SGlobalVariable.mUsartComm.ReceiveEvent += Evnet_UartPackReceiveEvent;
+            SGlobalVariable.mUsbCommunication.ReceiveEvent += Event_IsReceiveEvent;
+            SGlobalVariable.mUsartComm.ReceiveEvent += Event_UartPackReceiveEvent;
         }
 
         public void UpgradeByHid()
@@ -85,7 +85,7 @@ namespace BigFlyShark
             return mAnswer.WaitOne(AnswerTimeout) && mAccepted;
         }
 
-        private void Evnet_IsReceiveEvent(byte cmd, byte[] databuf, int datalen)
+        private void Event_IsReceiveEvent(byte cmd, byte[] databuf, int datalen)
         {
             if (cmd != mWaitCmd || datalen < 1)
                 return;
@@ -93,10 +93,10 @@ namespace BigFlyShark
             mAnswer.Set();
         }
 
-        private void Evnet_UartPackReceiveEvent(byte[] rbuf, int dlen)
+        private void Event_UartPackReceiveEvent(byte[] rbuf, int dlen)
         {
             if (dlen > 2)
-                Evnet_IsReceiveEvent(rbuf[0], new byte[] { rbuf[2] }, 1);
+                Event_IsReceiveEvent(rbuf[0], new byte[] { rbuf[2] }, 1);
         }
     }
 }

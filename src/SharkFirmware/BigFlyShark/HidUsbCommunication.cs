@@ -11,8 +11,8 @@ namespace BigFlyShark
     // as many reports as it takes; each report leads with report id 0 and a pack starts a report.
     public class HidUsbCommunication
     {
-        public delegate void Evnet_ReceiveEvent(byte cmd, byte[] databuf, int datalen);
-        public event Evnet_ReceiveEvent ReceiveEvent;
+        public delegate void Event_ReceiveEvent(byte cmd, byte[] databuf, int datalen);
+        public event Event_ReceiveEvent ReceiveEvent;
 
         public const int VendorId = 0x0483;
         public const int ProductId = 0x5750;

@@ -7,8 +7,8 @@ namespace BigFlyShark
     // A frame is 0xA5, cmd, len (the data's length + 2), the data and the low byte of the sum of cmd, len and the data.
     public class UsartComm
     {
-        public delegate void Evnet_ReceiveEvent(byte[] rbuf, int dlen);
-        public event Evnet_ReceiveEvent ReceiveEvent;
+        public delegate void Event_ReceiveEvent(byte[] rbuf, int dlen);
+        public event Event_ReceiveEvent ReceiveEvent;
 
         public string PortName = "";
         private SerialPort mPort;
@@ -91,7 +91,7 @@ namespace BigFlyShark
 
         private void RaiseReceiveEvent(byte[] rbuf)
         {
-            Evnet_ReceiveEvent handler = ReceiveEvent;
+            Event_ReceiveEvent handler = ReceiveEvent;
             if (handler == null)
                 return;
             if (mContext != null)
