@@ -91,7 +91,7 @@ namespace SharkFirmware
         {
             if (cmd == SGlobalVariable.CI_GetMacDesc)
             {
-                object tobj = WpfMiscFunction.WpfMiscFunction1.BytesToStruts(databuf, SGlobalVariable.FW_Inf.GetType());
+                object tobj = WpfMiscFunction.WpfMiscFunction1.BytesToStruct(databuf, SGlobalVariable.FW_Inf.GetType());
                 if (tobj == null)
                     return;
                 SGlobalVariable.FW_Inf = (SGlobalVariable.tFW_Information)tobj;

@@ -25,7 +25,7 @@ namespace WpfMiscFunction {
                 return GetParent<T>(parentObject);
             }
         }
-        public static object BytesToStruts(byte[] bytes, int startindex, Type type) {
+        public static object BytesToStruct(byte[] bytes, int startindex, Type type) {
             //得到结构体的大小
             int size = Marshal.SizeOf(type);
             //byte数组从startindex起的长度小于结构体的大小
@@ -44,8 +44,8 @@ namespace WpfMiscFunction {
             //返回结构体
             return obj;
         }
-        public static object BytesToStruts(byte[] bytes, Type type) {
-            return BytesToStruts(bytes, 0, type);
+        public static object BytesToStruct(byte[] bytes, Type type) {
+            return BytesToStruct(bytes, 0, type);
         }
         /// <summary>
         /// 结构体转byte数组
